@@ -257,7 +257,7 @@ public class GradesController : Controller
                     Error = "Demo file not found"
                 });
             }
-            return File(result.Value.FileBytes, "text/csv", result.Value.FileName);
+            return File(result.Value.Content, "text/csv", result.Value.FileName);
         }
         catch (Exception ex)
         {

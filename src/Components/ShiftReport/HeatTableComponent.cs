@@ -237,14 +237,14 @@ internal sealed class HeatTableComponent : IComponent
             System.Globalization.CultureInfo.InvariantCulture,
             $"<svg viewBox=\"0 0 {StatusTagWidth} {StatusTagHeight}\"><rect width=\"{StatusTagWidth}\" height=\"{StatusTagHeight}\" rx=\"{StatusTagRadius}\" fill=\"{color}\" /></svg>");
 
-    private static IContainer HeaderCell(IContainer container) => container
+    internal static IContainer HeaderCell(IContainer container) => container
         .Background("#E0E0E0")
         .BorderBottom(1)
         .BorderColor("#D5D5D5")
         .PaddingVertical(3)
         .PaddingHorizontal(2);
 
-    private static IContainer BodyCell(IContainer container) => container
+    internal static IContainer BodyCell(IContainer container) => container
         .BorderBottom(0.5f)
         .BorderColor("#D5D5D5")
         .PaddingVertical(2)

@@ -1,4 +1,3 @@
-using WELSAVAN.TELBETEC_MS.Common;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
