@@ -116,7 +116,9 @@ internal sealed class ReportTableComponent : IComponent
         container.Row(row =>
         {
             row.Spacing(CategoryContentSpacing);
-            row.ConstantItem(CategoryChipSize).AlignMiddle().Height(CategoryChipSize).Background(tag.Color);
+            // A category without a colour (NULL in the database) gets no chip.
+            if (!string.IsNullOrWhiteSpace(tag.Color))
+                row.ConstantItem(CategoryChipSize).AlignMiddle().Height(CategoryChipSize).Background(tag.Color);
             row.RelativeItem().Text(name).FontSize(_fontSize);
         });
     }
