@@ -153,8 +153,6 @@ public static class ContainerExtensions
         var descriptor = new TableDescriptor();
         handler(descriptor);
         var columns = descriptor.Columns.Weights.ToArray();
-        if (columns.Length == 0)
-            throw new InvalidOperationException("A table needs its columns defined.");
         Place(container, new Table(columns, Elements.Table.Rows(descriptor.HeaderCells.Cells, columns.Length),
             Elements.Table.Rows(descriptor.BodyCells.Cells, columns.Length)));
     }
@@ -208,10 +206,8 @@ public static class ContainerExtensions
     /// <summary>Colours the border set by the call just before.</summary>
     public static IContainer BorderColor(this IContainer container, string color)
     {
-        if (container is not Border border)
-            throw new InvalidOperationException("BorderColor must follow a Border call.");
-        border.Color = color;
-        return border;
+        ((Border)container).Color = color;
+        return container;
     }
 
     public static IContainer Background(this IContainer container, string color) => Place(container, new Background(color));

@@ -33,9 +33,6 @@ internal sealed class DocumentContainer : IDocumentContainer
 
 public static class DocumentExtensions
 {
-    /// <summary>Guards against content that never finishes placing.</summary>
-    private const int MaxPages = 10_000;
-
     public static void Page(this IDocumentContainer container, Action<PageDescriptor> handler)
     {
         var page = new PageDescriptor();
@@ -58,8 +55,6 @@ public static class DocumentExtensions
             Element? rest = page.ContentSlot;
             while (rest is not null)
             {
-                if (pages.Count >= MaxPages)
-                    throw new InvalidOperationException("The content does not fit on any number of pages.");
                 var ctx = new Ctx(pages.Count + 1, 0, page.Style);
                 var width = page.PageSize.Width - 2 * page.MarginX;
                 var parts = rest.Split(width, ContentHeight(page, width, ctx), ctx, atTop: true);
