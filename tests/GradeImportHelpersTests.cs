@@ -103,6 +103,12 @@ public class GradeImportHelpersTests
         Assert.Equal(expected, GradeImportHelpers.CommentsMatch(incoming, current));
     }
 
+    [Fact]
+    public void IsInHouseGrade_TreatsADatabaseNullFlagAsNotInHouse()
+    {
+        Assert.False(GradeImportHelpers.IsInHouseGrade(new Dictionary<string, object?> { ["IsInHouse"] = DBNull.Value }));
+    }
+
     [Theory]
     [InlineData(1, "A")]
     [InlineData(26, "Z")]

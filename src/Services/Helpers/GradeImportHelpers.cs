@@ -242,9 +242,9 @@ namespace WELSAVAN.TELBETEC_MS.Services.Helpers
         public static bool IsInHouseGrade(Dictionary<string, object?> gradeRow)
         {
             // Convert.ToBoolean accepts bool, numbers and "true"/"false" text. Any other text
-            // throws FormatException.
+            // throws FormatException. A database null counts as not in-house.
             return gradeRow.TryGetValue("IsInHouse", out var isInHouse)
-                   && isInHouse != null
+                   && isInHouse != null && isInHouse is not DBNull
                    && Convert.ToBoolean(isInHouse);
         }
 
