@@ -172,7 +172,7 @@ namespace WELSAVAN.TELBETEC_MS.Services
         {
             // The status object is shared with pollers by reference; every field set below is
             // visible to GetProcessingStatusAsync while the job runs, so IsComplete is set
-            // together with Result on each exit path.
+            // after Result on each exit path.
             var status = _processingTasks[jobId];
 
             try
@@ -183,12 +183,12 @@ namespace WELSAVAN.TELBETEC_MS.Services
                 if (extension == ".csv")
                 {
                     dataRows = await GradeImportHelpers.ReadCsvRowsAsync(filePath, cancellationToken);
-                    if (cancellationToken.IsCancellationRequested) { status.CurrentStatus = "Cancelled by user."; status.IsComplete = true; status.Result = new ProcessGradeResponse { Success = false, Message = "Import process was cancelled by the user." }; return; }
+                    if (cancellationToken.IsCancellationRequested) { status.CurrentStatus = "Cancelled by user."; status.Result = new ProcessGradeResponse { Success = false, Message = "Import process was cancelled by the user." }; status.IsComplete = true; return; }
                 }
-                else { status.CurrentStatus = "Error: Unsupported file extension"; status.IsComplete = true; status.Result = new ProcessGradeResponse { Success = false, Message = "Unsupported file extension" }; return; }
+                else { status.CurrentStatus = "Error: Unsupported file extension"; status.Result = new ProcessGradeResponse { Success = false, Message = "Unsupported file extension" }; status.IsComplete = true; return; }
 
                 // Row 0 is the header, so at least two rows are needed for one data row.
-                if (dataRows.Count < 2) { status.CurrentStatus = "Error: File does not contain data rows"; status.IsComplete = true; status.Result = new ProcessGradeResponse { Success = false, Message = "File does not contain data rows" }; return; }
+                if (dataRows.Count < 2) { status.CurrentStatus = "Error: File does not contain data rows"; status.Result = new ProcessGradeResponse { Success = false, Message = "File does not contain data rows" }; status.IsComplete = true; return; }
 
                 var headers = dataRows[0];
                 var missingCsvColumns = new List<string>();
@@ -211,8 +211,8 @@ namespace WELSAVAN.TELBETEC_MS.Services
                 if (missingCsvColumns.Count > 0)
                 {
                     status.CurrentStatus = "Error: The file has errors, nothing was imported";
-                    status.IsComplete = true;
                     status.Result = new ProcessGradeResponse { Success = false, Message = $"The file has {missingCsvColumns.Count} error(s), nothing was imported. First error: {missingCsvColumns[0]}", ImportLog = missingCsvColumns };
+                    status.IsComplete = true;
                     return;
                 }
 
@@ -224,8 +224,8 @@ namespace WELSAVAN.TELBETEC_MS.Services
                     if (cancellationToken.IsCancellationRequested)
                     {
                         status.CurrentStatus = "Cancelled by user.";
-                        status.IsComplete = true;
                         status.Result = new ProcessGradeResponse { Success = false, Message = "Import process was cancelled by the user." };
+                        status.IsComplete = true;
                         return;
                     }
 
@@ -340,7 +340,6 @@ namespace WELSAVAN.TELBETEC_MS.Services
                 // before this point.
                 File.WriteAllLines(GetImportLogFilePath(status.FileId), importLog);
 
-                status.IsComplete = true;
                 status.ProgressPercent = 100;
                 status.CurrentStatus = "Processing complete.";
                 status.Result = new ProcessGradeResponse
@@ -350,12 +349,13 @@ namespace WELSAVAN.TELBETEC_MS.Services
                     ProcessedGrades = processedGrades,
                     ImportLog = importLog
                 };
+                status.IsComplete = true;
             }
             catch (Exception ex)
             {
-                status.IsComplete = true;
                 status.CurrentStatus = "An unexpected error occurred.";
                 status.Result = new ProcessGradeResponse { Success = false, Message = "Error processing file: " + ex.Message };
+                status.IsComplete = true;
             }
             finally
             {
