@@ -85,7 +85,7 @@ internal sealed class HeatTableComponent : IComponent
             // needs column definitions.
             if (_rows.Count == 0)
             {
-                column.Spacing(5);
+                column.Spacing(ReportLayout.TitleContentSpacing);
                 column.Item().Text(_title).FontSize(12).Bold();
                 column.Item().Element(ReportTableComponent.NoData);
                 return;
@@ -104,7 +104,7 @@ internal sealed class HeatTableComponent : IComponent
                     // The title sits in the table header so it repeats with the column headers
                     // when the table breaks across pages.
                     header.Cell().ColumnSpan((uint)_columns.Count)
-                        .PaddingBottom(5)
+                        .PaddingBottom(ReportLayout.TitleContentSpacing)
                         .Text(_title)
                         .FontSize(12)
                         .Bold();

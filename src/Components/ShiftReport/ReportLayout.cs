@@ -1,7 +1,7 @@
 namespace WELSAVAN.TELBETEC_MS.Components.ShiftReport;
 
 /// <summary>
-/// Spacing in points, matching the literal 14 and 5 used in ShiftReportDocument.
+/// Spacing in points between report sections, and between a title and its content.
 /// </summary>
 internal static class ReportLayout
 {

@@ -91,18 +91,18 @@ public sealed class ShiftReportDocument : IDocument
     {
         column.Item().Column(firstPage =>
         {
-            firstPage.Spacing(14);
+            firstPage.Spacing(ReportLayout.SectionSpacing);
 
             firstPage.Item().Column(section =>
             {
-                section.Spacing(5);
+                section.Spacing(ReportLayout.TitleContentSpacing);
                 section.Item().Element(SectionHeading).Text("Shift Summary");
                 section.Item().Row(ComposeSummaries);
             });
 
             firstPage.Item().Column(section =>
             {
-                section.Spacing(5);
+                section.Spacing(ReportLayout.TitleContentSpacing);
                 section.Item().Element(SectionHeading).Text("Gantt");
                 // ShowEntire keeps the Gantt chart whole, moving it to the next page rather than
                 // splitting it.
@@ -115,13 +115,13 @@ public sealed class ShiftReportDocument : IDocument
 
         // Only reached when the first-page block already spilled over, so a small gap stands in
         // for the page break.
-        column.Item().ShowIf(context => context.PageNumber > 1).Height(14);
+        column.Item().ShowIf(context => context.PageNumber > 1).Height(ReportLayout.SectionSpacing);
         // When everything fits on page one, force the second-page tables onto a fresh page.
         column.Item().ShowIf(context => context.PageNumber == 1).PageBreak();
 
         column.Item().Column(secondPage =>
         {
-            secondPage.Spacing(14);
+            secondPage.Spacing(ReportLayout.SectionSpacing);
             secondPage.Item().Component(CreateMissedChemistryTable());
             secondPage.Item().Component(CreateDelayTable("Top 5 EAF Delays", "EAF"));
             secondPage.Item().Component(CreateDelayTable("Top 5 Caster Delays", "Caster"));
