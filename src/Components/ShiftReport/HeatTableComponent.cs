@@ -130,11 +130,11 @@ internal sealed class HeatTableComponent : IComponent
                         {
                             var value = cell.Text(displayValue).FontSize(_fontSize);
                             if (IsTapToTapError(row, index))
-                                value.FontColor("#D32F2F");
+                                value.FontColor(ReportTheme.Error);
                             if (IsSuperHeatError(row, index))
-                                value.FontColor("#D32F2F");
+                                value.FontColor(ReportTheme.Error);
                             if (IsYieldError(row, index))
-                                value.FontColor("#D32F2F");
+                                value.FontColor(ReportTheme.Error);
                         }
                     }
                 }
@@ -221,7 +221,7 @@ internal sealed class HeatTableComponent : IComponent
             {
                 layers.Layer().Svg(StatusTagBackground(status.Color)).FitArea();
                 layers.PrimaryLayer().AlignMiddle().AlignCenter().Text(status.Code)
-                    .FontSize(StatusTagFontSize).Bold().FontColor("#FFFFFF");
+                    .FontSize(StatusTagFontSize).Bold().FontColor(ReportTheme.White);
             });
             // Long status names shrink to fit the remaining width instead of wrapping.
             row.RelativeItem().AlignMiddle().ScaleToFit().Text(status.Name).FontSize(_fontSize);
@@ -238,15 +238,15 @@ internal sealed class HeatTableComponent : IComponent
             $"<svg viewBox=\"0 0 {StatusTagWidth} {StatusTagHeight}\"><rect width=\"{StatusTagWidth}\" height=\"{StatusTagHeight}\" rx=\"{StatusTagRadius}\" fill=\"{color}\" /></svg>");
 
     internal static IContainer HeaderCell(IContainer container) => container
-        .Background("#E0E0E0")
+        .Background(ReportTheme.Secondary)
         .BorderBottom(1)
-        .BorderColor("#D5D5D5")
+        .BorderColor(ReportTheme.Border)
         .PaddingVertical(3)
         .PaddingHorizontal(2);
 
     internal static IContainer BodyCell(IContainer container) => container
         .BorderBottom(0.5f)
-        .BorderColor("#D5D5D5")
+        .BorderColor(ReportTheme.Border)
         .PaddingVertical(2)
         .PaddingHorizontal(2);
 }

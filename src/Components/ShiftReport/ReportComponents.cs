@@ -27,10 +27,10 @@ internal sealed class SummaryCardComponent : IComponent
     /// </summary>
     private static readonly IReadOnlyDictionary<string, string> AccentByTitle = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
     {
-        ["EAF"] = "#DAE8FC",
-        ["LMF"] = "#D5E8D4",
-        ["Caster"] = "#F4D2D2",
-        ["Lab"] = "#479DC4"
+        ["EAF"] = ReportTheme.EafAccent,
+        ["LMF"] = ReportTheme.LmfAccent,
+        ["Caster"] = ReportTheme.CasterAccent,
+        ["Lab"] = ReportTheme.LabAccent
     };
 
     public SummaryCardComponent(string title, IReadOnlyList<ReportMetric> metrics)
@@ -43,10 +43,10 @@ internal sealed class SummaryCardComponent : IComponent
     {
         // No top border here, because the header draws a 3 pt accent border in its place.
         container
-            .BorderLeft(1, Unit.Point).BorderColor("#D5D5D5")
-            .BorderRight(1, Unit.Point).BorderColor("#D5D5D5")
-            .BorderBottom(1, Unit.Point).BorderColor("#D5D5D5")
-            .Background("#FFFFFF")
+            .BorderLeft(1, Unit.Point).BorderColor(ReportTheme.Border)
+            .BorderRight(1, Unit.Point).BorderColor(ReportTheme.Border)
+            .BorderBottom(1, Unit.Point).BorderColor(ReportTheme.Border)
+            .Background(ReportTheme.White)
             .Column(column =>
             {
                 column.Item().BorderTop(3, Unit.Point).BorderColor(AccentByTitle[_title]).Element(header => header
@@ -56,7 +56,7 @@ internal sealed class SummaryCardComponent : IComponent
                     .Bold().FontSize(8).LetterSpacing(0.055f));
 
                 column.Item()
-                    .BorderBottom(2, Unit.Point).BorderColor("#D5D5D5").PaddingHorizontal(7).PaddingVertical(6)
+                    .BorderBottom(2, Unit.Point).BorderColor(ReportTheme.Border).PaddingHorizontal(7).PaddingVertical(6)
                     .Row(row =>
                     {
                         // With fewer than two metrics only those are drawn; with none the headline
@@ -68,7 +68,7 @@ internal sealed class SummaryCardComponent : IComponent
                             // The second headline metric gets a divider on its left; the first
                             // only pads its right side.
                             metricItem = index > 0
-                                ? metricItem.BorderLeft(1, Unit.Point).BorderColor("#D5D5D5").PaddingLeft(6)
+                                ? metricItem.BorderLeft(1, Unit.Point).BorderColor(ReportTheme.Border).PaddingLeft(6)
                                 : metricItem.PaddingRight(6);
 
                             metricItem.Element(metricContainer => ComposeMetric(metricContainer, metric, isPrimary: true));
@@ -104,7 +104,7 @@ internal sealed class SummaryCardComponent : IComponent
     private static void ComposeSecondaryMetric(IContainer container, ReportMetric metric, bool hasTopBorder, bool isRightColumn)
     {
         if (hasTopBorder)
-            container = container.BorderTop(1, Unit.Point).BorderColor("#D5D5D5");
+            container = container.BorderTop(1, Unit.Point).BorderColor(ReportTheme.Border);
 
         container = isRightColumn
             ? container.PaddingLeft(6)
@@ -120,12 +120,12 @@ internal sealed class SummaryCardComponent : IComponent
             column.Spacing(1);
             column.Item().Text(metric.Label)
                 .FontSize(5.5f)
-                .FontColor("#5F6B76");
+                .FontColor(ReportTheme.Muted);
 
             // IsError turns the value red while the label stays grey.
             var valueText = column.Item().Text(metric.Value)
                 .FontSize(isPrimary ? 10 : 7.5f)
-                .FontColor(metric.IsError ? "#D32F2F" : Colors.Black)
+                .FontColor(metric.IsError ? ReportTheme.Error : Colors.Black)
                 .EnableFontFeature(TabularNumeralsFeature);
 
             if (isPrimary)

@@ -1,7 +1,7 @@
 namespace WELSAVAN.TELBETEC_MS.Components.ShiftReport;
 
 /// <summary>
-/// Hex colours; Border and Muted match the literals used in the document header.
+/// Hex colours shared by the report's header, cards and tables.
 /// </summary>
 internal static class ReportTheme
 {

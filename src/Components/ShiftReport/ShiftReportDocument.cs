@@ -80,10 +80,10 @@ public sealed class ShiftReportDocument : IDocument
             var value => value
         };
 
-        container.BorderBottom(1).BorderColor("#D5D5D5").PaddingBottom(8).Column(column =>
+        container.BorderBottom(1).BorderColor(ReportTheme.Border).PaddingBottom(8).Column(column =>
         {
             column.Item().AlignCenter().Text("MELTSHOP Shift Report").Bold().FontSize(18);
-            column.Item().PaddingTop(3).AlignCenter().Text($"{productionDate} | {shiftDisplay} | Crew {_data.Shift.Crew} | {start} - {end} ET").FontSize(10).FontColor("#5F6B76");
+            column.Item().PaddingTop(3).AlignCenter().Text($"{productionDate} | {shiftDisplay} | Crew {_data.Shift.Crew} | {start} - {end} ET").FontSize(10).FontColor(ReportTheme.Muted);
         });
     }
 
