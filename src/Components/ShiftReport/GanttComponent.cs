@@ -56,11 +56,10 @@ internal sealed class GanttComponent : IComponent
             ReportTableComponent.NoData(container);
             return;
         }
-        var width = CanvasWidth;
         // The height is 65 + 150 + 150 + 250 + 15 = 630 pixels.
         var chartHeight = ChartTop + Rows.Sum(row => row.Height) + ChartBottom;
 
-        using var bitmap = new SKBitmap(width, chartHeight);
+        using var bitmap = new SKBitmap(CanvasWidth, chartHeight);
         using var canvas = new SKCanvas(bitmap);
         canvas.Clear(SKColors.White);
         DrawTimeline(canvas, chartHeight);
@@ -74,8 +73,7 @@ internal sealed class GanttComponent : IComponent
             rowTop += row.Height;
         }
         using var boundaryPaint = CreateStrokePaint(SKColors.Gray, 1f);
-        // 1575 is CanvasWidth - ChartRight, the right edge of the chart.
-        canvas.DrawLine(0f, rowTop, 1575f, rowTop, boundaryPaint);
+        canvas.DrawLine(0f, rowTop, CanvasWidth - ChartRight, rowTop, boundaryPaint);
 
         // With no delays or strand losses drawn, the chart is added without a legend strip.
         if (delayColors.Count == 0 && drawnLossCodeStates.Count == 0)
@@ -93,7 +91,7 @@ internal sealed class GanttComponent : IComponent
             .ToArray();
         var strandLossItems = StrandLossLegend(drawnLossCodeStates);
         var (headings, placements, legendHeight) = LayoutLegend(delayItems, strandLossItems, chartHeight, font, labelPaint);
-        using var legendBitmap = new SKBitmap(width, legendHeight);
+        using var legendBitmap = new SKBitmap(CanvasWidth, legendHeight);
         using var legendCanvas = new SKCanvas(legendBitmap);
         legendCanvas.Clear(SKColors.White);
         legendCanvas.DrawBitmap(bitmap, 0f, 0f);
@@ -129,8 +127,6 @@ internal sealed class GanttComponent : IComponent
 
     private void DrawTimeline(SKCanvas canvas, int canvasHeight)
     {
-        const float top = ChartTop;
-
         using var gridPaint = CreateStrokePaint(SKColor.Parse(GridColor), 1f);
         using var textPaint = CreateTextPaint(SKColors.Black);
         using var font = CreateFont(15f);
@@ -147,7 +143,7 @@ internal sealed class GanttComponent : IComponent
         for (var current = hour; current <= _shiftEndUtc; current = current.AddHours(1))
         {
             var x = Position(current);
-            canvas.DrawLine(x, top, x, canvasHeight - ChartBottom, gridPaint);
+            canvas.DrawLine(x, ChartTop, x, canvasHeight - ChartBottom, gridPaint);
 
             var eastern = ReportFormat.Eastern(current);
             // The date header is drawn on the first gridline and wherever the Eastern date
@@ -169,16 +165,13 @@ internal sealed class GanttComponent : IComponent
 
     private void DrawRow(SKCanvas canvas, AssetRow row, float rowTop, IReadOnlyDictionary<GanttEvent, int> eventOwners, IDictionary<string, SKColor> delayColors, ISet<bool> drawnLossCodeStates)
     {
-        const int chartWidth = CanvasWidth;
-        const float chartLeft = 110f;
-
         using var gridPaint = CreateStrokePaint(SKColors.Gray, 1f);
         using var assetFont = CreateFont(20f, SKFontStyle.Bold);
         using var laneFont = CreateFont(12f);
         using var textPaint = CreateTextPaint(SKColors.Black);
 
-        canvas.DrawLine(0, rowTop, chartWidth - ChartRight, rowTop, gridPaint);
-        canvas.DrawLine(chartLeft, rowTop, chartLeft, rowTop + row.Height, gridPaint);
+        canvas.DrawLine(0, rowTop, CanvasWidth - ChartRight, rowTop, gridPaint);
+        canvas.DrawLine(ChartLeft, rowTop, ChartLeft, rowTop + row.Height, gridPaint);
         canvas.DrawText(row.Label, AssetLabelX, rowTop + LaneLabelX, assetFont, textPaint);
         // The caster uses 0.3 of its 250 pixels (75) for the heat bars and 0.6 (150) for six lanes
         // of 25 pixels each. Standard rows use 75 pixels for bars and 60 for their lanes.
@@ -191,7 +184,7 @@ internal sealed class GanttComponent : IComponent
             // Lane centres sit at half-lane offsets; events and strand losses use the same
             // formula, so they line up with these lines.
             var y = laneTop + (laneHeight * (index + 0.5f));
-            canvas.DrawLine(chartLeft, y, chartWidth - ChartRight, y, gridPaint);
+            canvas.DrawLine(ChartLeft, y, CanvasWidth - ChartRight, y, gridPaint);
             canvas.DrawText(row.Lanes[index].Label, LaneLabelX, y + 4f, laneFont, textPaint);
         }
 
