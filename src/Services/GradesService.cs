@@ -191,8 +191,8 @@ namespace WELSAVAN.TELBETEC_MS.Services
                 if (dataRows.Count < 2) { status.CurrentStatus = "Error: File does not contain data rows"; status.Result = new ProcessGradeResponse { Success = false, Message = "File does not contain data rows" }; status.IsComplete = true; return; }
 
                 var headers = dataRows[0];
-                var missingCsvColumns = new List<string>();
-                var colMap = GradeImportHelpers.MapColumns(headers, missingCsvColumns);
+                var csvErrors = new List<string>();
+                var colMap = GradeImportHelpers.MapColumns(headers, csvErrors);
                 var processedGrades = new List<GradeDetails>();
                 // Without ProcessAllRows only the first data row is imported, which lets a caller
                 // trial one grade before a full run.
@@ -201,17 +201,17 @@ namespace WELSAVAN.TELBETEC_MS.Services
                 var importLog = new List<string>();
                 // Row checks run only when every required column was mapped, since the column
                 // indexes are needed to read the rows.
-                if (missingCsvColumns.Count == 0)
+                if (csvErrors.Count == 0)
                 {
-                    GradeImportHelpers.ValidateRows(processList, headers.Length, colMap, missingCsvColumns);
+                    GradeImportHelpers.ValidateRows(processList, headers.Length, colMap, csvErrors);
                 }
 
                 // Missing columns and row errors share one list; any entry rejects the whole file
                 // before any grade is written.
-                if (missingCsvColumns.Count > 0)
+                if (csvErrors.Count > 0)
                 {
                     status.CurrentStatus = "Error: The file has errors, nothing was imported";
-                    status.Result = new ProcessGradeResponse { Success = false, Message = $"The file has {missingCsvColumns.Count} error(s), nothing was imported. First error: {missingCsvColumns[0]}", ImportLog = missingCsvColumns };
+                    status.Result = new ProcessGradeResponse { Success = false, Message = $"The file has {csvErrors.Count} error(s), nothing was imported. First error: {csvErrors[0]}", ImportLog = csvErrors };
                     status.IsComplete = true;
                     return;
                 }
