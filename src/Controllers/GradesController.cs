@@ -49,7 +49,7 @@ public class GradesController : Controller
             {
                 FileId = result,
                 Success = true,
-                Message = $"File uploaded successfully"
+                Message = "File uploaded successfully"
             });
         }
         catch (ArgumentException ex)

@@ -38,12 +38,11 @@ namespace WELSAVAN.TELBETEC_MS.Services
 
             Task<bool> showHeatStatusTask = ShouldShowHeatStatusAsync(data.Shift.ShiftId, data);
             Task<ShiftReportPresentationThresholds> thresholdsTask = GetPresentationThresholdsAsync();
-            Task[] backgroundTasks = { showHeatStatusTask, thresholdsTask };
 
             // The two lookups run concurrently; WhenAll rethrows the first failure, and only the
             // status lookup can fail because the threshold lookup catches its own errors. Reading
             // Result afterwards does not block because both tasks have completed.
-            await Task.WhenAll(backgroundTasks);
+            await Task.WhenAll(showHeatStatusTask, thresholdsTask);
 
             return new ShiftReportDocument(
                 data,
